@@ -88,7 +88,7 @@ namespace VideoCapture.impl
         HydraSpoof hydraSpoof;
         EmulatedData[] emulatedData;
 
-        public void init(int xScale, int yScale, int zScale, bool ignore = true)
+        public void init(int[] scales, bool[] inverts, bool register = true)
         {
             hydraSpoof = new HydraSpoof(2);
             emulatedData = new EmulatedData[2];
@@ -99,7 +99,7 @@ namespace VideoCapture.impl
 
         }
 
-        public void setScale(int xScale, int yScale, int zScale)
+        public void setScale(int[] scales, bool[] inverts)
         {
 
         }

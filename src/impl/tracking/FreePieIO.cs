@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace VideoCapture.impl.tracking
 {
-    class FreePieIO : VideoCapture.impl.tracking.EmulatedInput
+    class FreePieIO : EmulatedInput
     {
         private float xScale = 1;
         private float yScale = 1;

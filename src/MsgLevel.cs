@@ -1,0 +1,4 @@
+namespace VideoCapture
+{
+	public enum MsgLevel { DEBUG, LOW, HIGH }
+}

@@ -1,0 +1,9 @@
+namespace VideoCapture.impl.network
+{
+	public interface ConnectionConsumer
+	{
+		void connected(ConnectionManager connection);
+
+		void notConnected(string reason);
+	}
+}
