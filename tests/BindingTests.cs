@@ -56,7 +56,7 @@ namespace VideoCapture.Tests
 			Session.bind(manager, InputClient.ACTION.MORE, "m");
 			Session.bind(manager, InputClient.ACTION.LENS_RESET, "r");
 			using (Session session = new Session(new SensorParams(), manager))
-			using (TcpClient video = new TcpClient("127.0.0.1", Manager.VIDEO_PORT))
+			using (TcpClient video = Session.connect(Manager.VIDEO_PORT))
 			{
 				session.packet(0, 0, 0);
 				Thread.Sleep(600);

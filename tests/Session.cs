@@ -52,12 +52,27 @@ namespace VideoCapture.Tests
 		/// </summary>
 		public void packet(float yaw, float pitch, float roll)
 		{
-			if (sensor == null) { sensor = new TcpClient("127.0.0.1", Manager.SENSOR_PORT); }
+			if (sensor == null) { sensor = connect(Manager.SENSOR_PORT); }
 			byte[] data = new byte[25];
 			BitConverter.GetBytes(yaw).CopyTo(data, 13);
 			BitConverter.GetBytes(pitch).CopyTo(data, 17);
 			BitConverter.GetBytes(roll).CopyTo(data, 21);
 			sensor.GetStream().Write(data, 0, 25);
+		}
+
+		/// <summary>
+		/// Connects once the listener, started on its own thread, takes clients.
+		/// </summary>
+		public static TcpClient connect(int port)
+		{
+			TcpClient client = null;
+			wait(() =>
+			{
+				try { client = client ?? new TcpClient("127.0.0.1", port); }
+				catch (SocketException) { }
+				return client != null;
+			});
+			return client;
 		}
 
 		/// <summary>

@@ -29,7 +29,7 @@ namespace VideoCapture.Tests
 		public void StreamsFramesAndCommandsUntilTheClientSendsZero()
 		{
 			using (Session session = new Session(new SensorParams()))
-			using (TcpClient video = new TcpClient("127.0.0.1", Manager.VIDEO_PORT))
+			using (TcpClient video = Session.connect(Manager.VIDEO_PORT))
 			{
 				byte[] item = Session.request(video);
 				Assert.True(item.Length > 2 && item[0] == 0xFF && item[1] == 0xD8);
@@ -57,7 +57,7 @@ namespace VideoCapture.Tests
 		public void StopsWhenTheClientRequestsNothingFor3Seconds()
 		{
 			using (Session session = new Session(new SensorParams()))
-			using (TcpClient video = new TcpClient("127.0.0.1", Manager.VIDEO_PORT))
+			using (TcpClient video = Session.connect(Manager.VIDEO_PORT))
 			{
 				Session.request(video);
 				session.waitForLog("errDeliverFrame", 5000);
@@ -73,12 +73,12 @@ namespace VideoCapture.Tests
 			manager.stop();
 			using (Session session = new Session(new SensorParams(), manager))
 			{
-				new TcpClient("127.0.0.1", Manager.SENSOR_PORT).Close();
+				Session.connect(Manager.SENSOR_PORT).Close();
 				session.waitForLog("errStoppedListeningSensor");
 				Assert.False(manager.isRunning());
 
 				manager.start(new SensorParams());
-				using (TcpClient video = new TcpClient("127.0.0.1", Manager.VIDEO_PORT))
+				using (TcpClient video = Session.connect(Manager.VIDEO_PORT))
 				{
 					Assert.True(Session.request(video).Length > 2);
 				}
