@@ -57,13 +57,13 @@ namespace VideoCapture
 
 		/// <summary>
 		/// A second stop, such as the sensor listener's when the video side stops the session,
-		/// waits until the first one has ended everything.
+		/// waits until the first one has ended everything. True when this call stopped it.
 		/// </summary>
-		public void stop()
+		public bool stop()
 		{
 			lock (this)
 			{
-				if (capture == null) { return; }
+				if (capture == null) { return false; }
 				capture = null;
 				videoManager.end();
 				inputClient.end();
@@ -72,12 +72,19 @@ namespace VideoCapture
 				message("Stopped", MsgLevel.LOW);
 			}
 			stopped?.Invoke();
+			return true;
 		}
 
+		/// <summary>
+		/// The reason is logged only by the stop that ended the session: the other side's
+		/// connection breaking as a result is no news.
+		/// </summary>
 		public void forcedStop(string reason, bool userTriggered)
 		{
-			stop();
-			message(reason, MsgLevel.HIGH);
+			if (stop())
+			{
+				message(reason, MsgLevel.HIGH);
+			}
 		}
 
 		public void message(string text, MsgLevel level)

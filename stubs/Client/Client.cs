@@ -17,39 +17,53 @@ namespace Client
 			int count = int.Parse(args[3]);
 			Thread sender = new Thread(delegate ()
 			{
-				for (int i = 4; i < args.Length; i++)
+				try
 				{
-					// 25 bytes a packet: yaw, pitch and roll as little-endian floats at 13, 17, 21.
-					string[] angles = args[i].Split(',');
-					byte[] packet = new byte[25];
-					for (int a = 0; a < 3; a++)
+					for (int i = 4; i < args.Length; i++)
 					{
-						BitConverter.GetBytes(float.Parse(angles[a])).CopyTo(packet, 13 + 4 * a);
+						// 25 bytes a packet: yaw, pitch and roll as little-endian floats at 13, 17, 21.
+						string[] angles = args[i].Split(',');
+						byte[] packet = new byte[25];
+						for (int a = 0; a < 3; a++)
+						{
+							BitConverter.GetBytes(float.Parse(angles[a])).CopyTo(packet, 13 + 4 * a);
+						}
+						sensor.GetStream().Write(packet, 0, packet.Length);
+						Thread.Sleep(100);
 					}
-					sensor.GetStream().Write(packet, 0, packet.Length);
-					Thread.Sleep(100);
+				}
+				catch (IOException)
+				{
+					// The program closed the connection; the video side says so.
 				}
 			});
 			sender.Start();
 
 			NetworkStream stream = video.GetStream();
-			for (int n = 0; n < count; n++)
+			try
 			{
-				// One request byte before every item; then a big-endian length and the item.
-				stream.WriteByte(1);
-				byte[] item = read(stream, 4);
-				item = read(stream, (item[0] << 24) | (item[1] << 16) | (item[2] << 8) | item[3]);
-				if (item.Length == 2)
+				for (int n = 0; n < count; n++)
 				{
-					Console.WriteLine("command " + item[0] + " " + item[1]);
+					// One request byte before every item; then a big-endian length and the item.
+					stream.WriteByte(1);
+					byte[] item = read(stream, 4);
+					item = read(stream, (item[0] << 24) | (item[1] << 16) | (item[2] << 8) | item[3]);
+					if (item.Length == 2)
+					{
+						Console.WriteLine("command " + item[0] + " " + item[1]);
+					}
+					else
+					{
+						Console.WriteLine("frame " + item.Length + " bytes");
+						File.WriteAllBytes("frame.jpg", item);
+					}
 				}
-				else
-				{
-					Console.WriteLine("frame " + item.Length + " bytes");
-					File.WriteAllBytes("frame.jpg", item);
-				}
+				stream.WriteByte(0);
 			}
-			stream.WriteByte(0);
+			catch (IOException)
+			{
+				Console.WriteLine("the program closed the connection");
+			}
 			sender.Join();
 			video.Close();
 			sensor.Close();

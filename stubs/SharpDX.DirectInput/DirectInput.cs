@@ -84,11 +84,15 @@ namespace SharpDX.DirectInput
 		{
 		}
 
+		/// <summary>
+		/// The keys held now; none while the keyboard is not acquired.
+		/// </summary>
 		public void GetCurrentState(ref KeyboardState state)
 		{
+			state.PressedKeys.Clear();
 			if (!acquired)
 			{
-				throw new InvalidOperationException("The keyboard is not acquired");
+				return;
 			}
 			byte[] keys = new byte[32];
 			lock (typeof(Keyboard))
@@ -99,7 +103,6 @@ namespace SharpDX.DirectInput
 				}
 				XQueryKeymap(display, keys);
 			}
-			state.PressedKeys.Clear();
 			for (int keycode = 9; keycode < 256; keycode++)
 			{
 				if ((keys[keycode / 8] & (1 << (keycode % 8))) != 0)
