@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
+using System.Threading;
 using VideoCapture;
 using VideoCapture.impl;
 using Xunit;
@@ -51,6 +52,26 @@ namespace VideoCapture.Tests
 				session.waitForLog("errClientStoppedRequesting");
 				Assert.False(session.manager.isRunning());
 			}
+		}
+
+		[Fact]
+		public void AWaitingFrameIsReplacedButCommandsAreKept()
+		{
+			DataPipeline pipeline = DataPipeline.getInstance();
+			// A capture that earlier tests stopped may deliver once more.
+			Thread.Sleep(300);
+			while (pipeline.takeDelivery() != null) { }
+			MemoryStream[] items = new MemoryStream[4];
+			for (int i = 0; i < 4; i++)
+			{
+				items[i] = pipeline.emptyStream();
+				items[i].Write(new byte[i % 2 == 0 ? 6 : 20], 0, i % 2 == 0 ? 6 : 20);
+				pipeline.deliver(items[i]);
+			}
+			Assert.Same(items[0], pipeline.takeDelivery());
+			Assert.Same(items[2], pipeline.takeDelivery());
+			Assert.Same(items[3], pipeline.takeDelivery());
+			Assert.Null(pipeline.takeDelivery());
 		}
 
 		[Fact]

@@ -31,7 +31,7 @@ namespace VideoCapture.impl
 
 		public void dispose(bool unregister = true)
 		{
-			started = false;
+			// The cursor holds nothing to release, and nothing is registered.
 		}
 
 		public void setScale(int[] scales, bool[] inverts)
