@@ -38,10 +38,12 @@ namespace VideoCapture.Tests
 				session.packet(0, 0, 0);
 				Assert.Equal(new Point(20, 10), move(session, 2, 1));
 
+				// Scale 10 gives factor 1.4, so 1.25 degrees of pitch is 17 px.
 				mouse.xScale = 50;
 				mouse.xInvert = true;
+				mouse.yScale = 10;
 				session.manager.inputClient.paramsChange(mouse);
-				Assert.Equal(new Point(-60, 0), move(session, 4, 1));
+				Assert.Equal(new Point(-60, 17), move(session, 4, 2.25f));
 
 				// From 179 to -179 degrees is 2 degrees on, not 358 back.
 				move(session, 179, 1);

@@ -96,7 +96,7 @@ namespace VideoCapture.impl
 
         public void dispose(bool ignore = true)
         {
-
+            hydraSpoof.Dispose();
         }
 
         public void setScale(int[] scales, bool[] inverts)
@@ -150,6 +150,12 @@ namespace VideoCapture.impl
             {
                 for (int i = 0; i < controllerCount; i++) data[i].ControllerIndex = i;
                 accessor.WriteArray(0, data, 0, controllerCount);
+            }
+
+            public void Dispose()
+            {
+                accessor.Dispose();
+                memoryMappedFile.Dispose();
             }
         }
 

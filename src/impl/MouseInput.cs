@@ -21,7 +21,7 @@ namespace VideoCapture.impl
 		/// </summary>
 		public static float factor(int scale, bool invert)
 		{
-			return (1 + (scale / 25)) * (invert ? -1 : 1);
+			return (1 + (scale / 25f)) * (invert ? -1 : 1);
 		}
 
 		public void init(int[] scales, bool[] inverts, bool register = true)

@@ -107,6 +107,7 @@ namespace VideoCapture.impl
             catch (Exception e)
             {
                 mng.message("Connection establishing block interrupted " + e, MsgLevel.DEBUG);
+                if (!active) return;
             }
             Thread stream = new Thread(sendFromQueue);
             stream.Start();
@@ -146,6 +147,7 @@ namespace VideoCapture.impl
                             send(stream);
                         }
                         dataPipeline.queueStreamToWrite(stream);
+                        stream = null;
                         stats.Add(new long[] { newWatch.ElapsedMilliseconds, streamLen });
                         if (stats.Count > 30)
                         {

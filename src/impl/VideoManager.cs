@@ -47,7 +47,7 @@ namespace VideoCapture.impl {
 			// frame is not started until the first Restart. It reads 0 until one item has gone
 			// through, so the 3-second timeout cannot fire before that.
 			Stopwatch frame = new Stopwatch();
-			long[] stats = new long[] { 0, 0, 1 };
+			long[] stats = new long[] { 0, 0, 0 };
 			MemoryStream stream = null;
 			Stopwatch statCounter = new Stopwatch();
 			statCounter.Start();
@@ -95,14 +95,14 @@ namespace VideoCapture.impl {
 						// Example: an average interval of 33 ms and 150000 bytes reports "30fps,
 						// 146Kb".
 						if (statCounter.ElapsedMilliseconds > 1000
-							&& stats[0] > 0) {
+							&& stats[0] > stats[2]) {
 								stats[0] /= stats[2];
 								stats[1] /= stats[2];
 								mng.message($"{1000 / stats[0]}fps, {stats[1] / 1024}Kb",
 									MsgLevel.LOW);
 								stats[0] = 0;
 								stats[1] = 0;
-								stats[2] = 1;
+								stats[2] = 0;
 								statCounter.Restart();
 							}
 

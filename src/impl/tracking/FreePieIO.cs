@@ -32,13 +32,15 @@ namespace VideoCapture.impl.tracking
 
         public void dispose(bool unregister = true)
         {
+            accessor.Dispose();
+            memoryMappedFile.Dispose();
         }
 
         public void setScale(int[] scales, bool[] inverts)
         {
-            xScale = (1 + (scales[0] / 25)) * (inverts[0] ? -1 : 1);
-            yScale = (1 + (scales[1] / 25)) * (inverts[1] ? -1 : 1);
-            zScale = (1 + (scales[2] / 25)) * (inverts[2] ? -1 : 1);
+            xScale = (1 + (scales[0] / 25f)) * (inverts[0] ? -1 : 1);
+            yScale = (1 + (scales[1] / 25f)) * (inverts[1] ? -1 : 1);
+            zScale = (1 + (scales[2] / 25f)) * (inverts[2] ? -1 : 1);
         }
 
         public void processInput(float yaw, float pitch, float roll, int yawOffset = 0, bool ignore = false)
