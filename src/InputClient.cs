@@ -208,10 +208,10 @@ namespace VideoCapture
 
 		private bool IsProcessOpen(string name)
 		{
-			foreach (Process clsProcess in Process.GetProcesses())
+			foreach (Process process in Process.GetProcesses())
 			{
 				// This is a substring match, so any process whose name contains the text counts.
-				if (clsProcess.ProcessName.Contains(name))
+				if (process.ProcessName.Contains(name))
 				{
 					return true;
 				}
@@ -346,11 +346,11 @@ namespace VideoCapture
 			{
 				if (!actionData.isKeyboard)
 				{
-					actionName = getJoystickAction(((Joystick)actionData.device));
+					actionName = getJoystickAction((Joystick)actionData.device);
 				}
 				else
 				{
-					actionName = getKeyboardAction(((Keyboard)actionData.device));
+					actionName = getKeyboardAction((Keyboard)actionData.device);
 				}
 			}
 			return actionName != null && actionName.Equals(actionData.actionName);
@@ -362,7 +362,7 @@ namespace VideoCapture
 		/// </summary>
 		public void grabAction(Button button, ACTION action)
 		{
-			Thread t = new Thread(new ParameterizedThreadStart(grabActionThread));
+			Thread t = new Thread(grabActionThread);
 			t.Start(new ActionData(button, action));
 		}
 
@@ -378,13 +378,11 @@ namespace VideoCapture
 
 			foreach (var deviceInstance in directInput.GetDevices(DeviceType.Joystick, DeviceEnumerationFlags.AllDevices))
 			{
-				Joystick joystick = new Joystick(directInput, deviceInstance.InstanceGuid);
-				devices.Add(joystick);
+				devices.Add(new Joystick(directInput, deviceInstance.InstanceGuid));
 			}
 			foreach (var deviceInstance in directInput.GetDevices(DeviceType.Gamepad, DeviceEnumerationFlags.AllDevices))
 			{
-				Joystick joystick = new Joystick(directInput, deviceInstance.InstanceGuid);
-				devices.Add(joystick);
+				devices.Add(new Joystick(directInput, deviceInstance.InstanceGuid));
 			}
 
 			mng.message(devices.Count + " devices found", MsgLevel.DEBUG);
@@ -459,20 +457,20 @@ namespace VideoCapture
 		{
 			string ret = null;
 			device.Poll();
-			JoystickUpdate[] datas = device.GetBufferedData();
-			foreach (JoystickUpdate state in datas)
+			JoystickUpdate[] updates = device.GetBufferedData();
+			foreach (JoystickUpdate update in updates)
 			{
 				// Offsets above 47 are reported by name alone. Lower ones count only at 0 or 65535
 				// and get "-" or "+", so each direction binds separately.
-				if (state.Offset.GetHashCode() > 47)
+				if ((int)update.Offset > 47)
 				{
-					ret = state.Offset.ToString();
+					ret = update.Offset.ToString();
 					break;
 				}
-				else if (state.Value == 0 || state.Value == 65535)
+				else if (update.Value == 0 || update.Value == 65535)
 				{
-					if (state.Value == 0) { ret = state.Offset.ToString() + "-"; }
-					else { ret = state.Offset + "+"; }
+					if (update.Value == 0) { ret = update.Offset.ToString() + "-"; }
+					else { ret = update.Offset + "+"; }
 					break;
 				}
 			}
