@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Diagnostics;
 using VideoCapture.impl.network;
-using VideoCapture.impl;
 
 namespace VideoCapture.impl {
 	/// <summary>
@@ -44,16 +42,15 @@ namespace VideoCapture.impl {
 
 		
 		protected void sendFromQueue() {
-			// frame is not started until the first Restart. It reads 0 until one item has gone
+			// frameWatch is not started until the first Restart. It reads 0 until one item has gone
 			// through, so the 3-second timeout cannot fire before that.
-			Stopwatch frame = new Stopwatch();
+			Stopwatch frameWatch = new Stopwatch();
 			long[] stats = new long[] { 0, 0, 0 };
 			MemoryStream stream = null;
 			Stopwatch statCounter = new Stopwatch();
 			statCounter.Start();
 
 			DataPipeline pipeline = DataPipeline.getInstance();
-			List<long[]> dropWatch = new List<long[]>();
 
 			try {
 				while (active) {
@@ -64,7 +61,6 @@ namespace VideoCapture.impl {
 						// A 4-byte length prefix is added when sending, so the prefix and frame
 						// together stay at or below 300000 bytes.
 						if (dataLen > 299996) {
-							dropWatch.Clear();
 							mng.message(Localisation.getInstance().getMsg("msgFrameTooLarge"), MsgLevel.LOW);
 							// The stream is handed back and the local cleared so finally does not
 							// dispose a stream the pipeline holds again.
@@ -78,7 +74,7 @@ namespace VideoCapture.impl {
 							if (!connection.available()) {
 								pipeline.delivered(stream);
 								stream = null;
-								if (frame.ElapsedMilliseconds > 3000) {
+								if (frameWatch.ElapsedMilliseconds > 3000) {
 									mng.forcedStop(Localisation.getInstance().getMsg("errDeliverFrame"), false);
 								}
 								continue;
@@ -88,7 +84,7 @@ namespace VideoCapture.impl {
 							stream = null;
 						}
 
-						stats[0] += frame.ElapsedMilliseconds;
+						stats[0] += frameWatch.ElapsedMilliseconds;
 						stats[1] += dataLen;
 						stats[2]++;
 
@@ -106,7 +102,7 @@ namespace VideoCapture.impl {
 								statCounter.Restart();
 							}
 
-						frame.Restart();
+						frameWatch.Restart();
 					}
 				}
 			} catch (Exception e) {
@@ -124,21 +120,19 @@ namespace VideoCapture.impl {
 		}
 
 		protected void sendCmd(MemoryStream stream) {
-			bool needSend = validate();
-			if (needSend) {
+			if (validate()) {
 				connection.write(stream.ToArray());
 			}
 		}
 
 		protected void send(MemoryStream stream) {
-			bool needSend = validate();
-			if (needSend) {
+			if (validate()) {
 				// On a little-endian host only the low 4 bytes are kept, most significant first.
 				// Example: 1000 goes out as 00 00 03 E8.
 				byte[] intVal = BitConverter.GetBytes(stream.Position);
 				byte[] sendVal = new byte[4];
 				for (int i = 0; i < 4; i++) {
-					sendVal[3 - i] = (byte)intVal[i];
+					sendVal[3 - i] = intVal[i];
 				}
 				connection.write(sendVal);
 				connection.write(stream.ToArray(), (int)stream.Position);
