@@ -94,7 +94,7 @@ namespace VideoCapture.impl
             emulatedData = new EmulatedData[2];
         }
 
-        public void dispose(bool ignore = true)
+        public void dispose(bool unregister = true)
         {
             hydraSpoof.Dispose();
         }

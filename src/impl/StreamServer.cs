@@ -24,7 +24,7 @@ namespace VideoCapture.impl
         bool active = true;
         int port;
         List<long[]> stats = new List<long[]>();
-        Stopwatch newWatch = new Stopwatch();
+        Stopwatch frameWatch = new Stopwatch();
 
         public StreamServer(Manager mng)
         {
@@ -60,7 +60,7 @@ namespace VideoCapture.impl
                 {
                     tcpClient.Close();
                 }
-                catch (Exception ex) { }
+                catch (Exception) { }
             }
             if (server != null)
             {
@@ -68,7 +68,7 @@ namespace VideoCapture.impl
                 {
                     server.Stop();
                 }
-                catch (Exception ex) { }
+                catch (Exception) { }
             }
             mng.message("Streaming server disconnected", MsgLevel.DEBUG);
         }
@@ -127,7 +127,7 @@ namespace VideoCapture.impl
         private void sendFromQueue()
         {
             active = true;
-            newWatch.Restart();
+            frameWatch.Restart();
             MemoryStream stream = null;
             try
             {
@@ -148,7 +148,7 @@ namespace VideoCapture.impl
                         }
                         dataPipeline.queueStreamToWrite(stream);
                         stream = null;
-                        stats.Add(new long[] { newWatch.ElapsedMilliseconds, streamLen });
+                        stats.Add(new long[] { frameWatch.ElapsedMilliseconds, streamLen });
                         if (stats.Count > 30)
                         {
                             long avgtime = 0;
@@ -163,7 +163,7 @@ namespace VideoCapture.impl
                             mng.message(1000 / avgtime + "fps, frame size " + avgsize + "Kb", MsgLevel.LOW);
                             stats.Clear();
                         }
-                        newWatch.Restart();
+                        frameWatch.Restart();
                     }
                     else Consts.MINI_DELAY();
                 }
@@ -195,7 +195,7 @@ namespace VideoCapture.impl
             }
             else if (request != 69)
             {
-                mng.forcedStop("Expected version number: " + (byte)69 + ", received: " + request, false);
+                mng.forcedStop("Expected version number: " + 69 + ", received: " + request, false);
                 mng.message("Client/Server version mismatch, please make sure both apps are up to date", MsgLevel.HIGH);
                 return;
             }
