@@ -64,7 +64,11 @@ namespace VideoCapture
 			lock (this)
 			{
 				if (capture == null) { return false; }
+				// The capture ends its current copy first: a copy cut off by the program's exit
+				// crashes it.
+				Thread ending = capture;
 				capture = null;
+				ending.Join();
 				videoManager.end();
 				inputClient.end();
 				videoConnection.end();
