@@ -38,9 +38,9 @@ namespace VideoCapture.impl.tracking
 
         public void setScale(int[] scales, bool[] inverts)
         {
-            xScale = (1 + (scales[0] / 25f)) * (inverts[0] ? -1 : 1);
-            yScale = (1 + (scales[1] / 25f)) * (inverts[1] ? -1 : 1);
-            zScale = (1 + (scales[2] / 25f)) * (inverts[2] ? -1 : 1);
+            xScale = MouseInput.factor(scales[0], inverts[0]);
+            yScale = MouseInput.factor(scales[1], inverts[1]);
+            zScale = MouseInput.factor(scales[2], inverts[2]);
         }
 
         public void processInput(float yaw, float pitch, float roll, int yawOffset = 0, bool ignore = false)
