@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
-using System.Threading;
 using VideoCapture;
 using VideoCapture.impl;
 using Xunit;
@@ -58,8 +57,6 @@ namespace VideoCapture.Tests
 		public void AWaitingFrameIsReplacedButCommandsAreKept()
 		{
 			DataPipeline pipeline = DataPipeline.getInstance();
-			// A capture that earlier tests stopped may deliver once more.
-			Thread.Sleep(300);
 			while (pipeline.takeDelivery() != null) { }
 			MemoryStream[] items = new MemoryStream[4];
 			for (int i = 0; i < 4; i++)
